@@ -664,7 +664,7 @@ public class Island : Window
         var wx = new MenuItem { Header = "Refresh weather" };
         wx.Click += (_, _) => Weather.Refresh();
         var settings = new MenuItem { Header = "Settings…" };
-        settings.Click += (_, _) => SettingsWindow.Open();
+        settings.Click += (_, _) => SettingsWindow.Open(null);
         var hide = new MenuItem { Header = "Hide the island" };
         hide.Click += (_, _) => { Store.Cfg.Island = false; Program.SaveSoon(); Sync(); SettingsWindow.RefreshIfOpen(); };
         menu.Items.Add(wx); menu.Items.Add(settings); menu.Items.Add(new Separator()); menu.Items.Add(hide);

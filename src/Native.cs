@@ -6,6 +6,61 @@ using System.Windows.Media;
 using System.Windows.Threading;
 
 namespace MultiDock {
+// The Win32 structures below keep the native field order and sizes; SHAppBarMessage and the DWM
+// calls read them as laid out here.
+public delegate bool EnumWindowsProc(IntPtr hwnd, IntPtr lParam);
+
+[StructLayout(LayoutKind.Sequential)]
+public struct POINT { public int X, Y; }
+
+[StructLayout(LayoutKind.Sequential)]
+public struct RECT { public int Left, Top, Right, Bottom; }
+
+[StructLayout(LayoutKind.Sequential)]
+public struct TSIZE { public int cx, cy; }
+
+[StructLayout(LayoutKind.Sequential)]
+public struct APPBARDATA {
+    public int cbSize;
+    public IntPtr hWnd;
+    public uint uCallbackMessage;
+    public uint uEdge;
+    public RECT rc;
+    public IntPtr lParam;
+}
+
+[StructLayout(LayoutKind.Sequential)]
+public struct SHQUERYRBINFO {
+    public int cbSize;
+    public long i64Size;
+    public long i64NumItems;
+}
+
+[StructLayout(LayoutKind.Sequential)]
+public struct WINCOMPATTR {
+    public int Attribute;
+    public IntPtr Data;
+    public int Size;
+}
+
+[StructLayout(LayoutKind.Sequential)]
+public struct ACCENT_POLICY {
+    public int State;
+    public int Flags;
+    public int Color;
+    public int AnimationId;
+}
+
+[StructLayout(LayoutKind.Sequential)]
+public struct DWM_THUMBNAIL_PROPERTIES {
+    public uint dwFlags;
+    public RECT rcDestination;
+    public RECT rcSource;
+    public byte opacity;
+    public int fVisible;
+    public int fSourceClientAreaOnly;
+}
+
 /// <summary>
 /// Thin P/Invoke layer over user32, kernel32, dwmapi and shell32, plus helpers that set window
 /// styles and composition effects. The helpers swallow failures, so a refused call leaves the
@@ -21,6 +76,19 @@ public static class Native {
     public const uint SWP_NOSIZE = 0x0001, SWP_NOMOVE = 0x0002, SWP_NOZORDER = 0x0004,
                       SWP_NOACTIVATE = 0x0010, SWP_SHOWWINDOW = 0x0040, SWP_HIDEWINDOW = 0x0080;
     public static readonly IntPtr HWND_TOPMOST = new IntPtr(-1);
+    public const uint ABE_LEFT = 0, ABE_TOP = 1, ABE_RIGHT = 2, ABE_BOTTOM = 3;
+    public const uint ABM_NEW = 0, ABM_REMOVE = 1, ABM_QUERYPOS = 2, ABM_SETPOS = 3;
+    public const int ABN_POSCHANGED = 1;
+    public const uint DWM_TNP_RECTDESTINATION = 0x1, DWM_TNP_OPACITY = 0x4, DWM_TNP_VISIBLE = 0x8,
+                      DWM_TNP_SOURCECLIENTAREAONLY = 0x10;
+    public const byte VK_LWIN = 0x5B;
+    public const uint KEYEVENTF_KEYUP = 0x0002;
+    public const uint PROCESS_QUERY_LIMITED = 0x1000;
+    public const int ERROR_SUCCESS = 0;
+    public const uint GW_OWNER = 4;
+    public const int DWMWA_CLOAKED = 14;
+    public const int SW_RESTORE = 9, SW_MINIMIZE = 6, SW_SHOWNA = 8;
+    public const uint WM_CLOSE = 0x0010;
 
     [DllImport("user32.dll")] public static extern int GetWindowLong(IntPtr hwnd, int index);
     [DllImport("user32.dll")] public static extern int SetWindowLong(IntPtr hwnd, int index, int value);

@@ -218,7 +218,7 @@ namespace MultiDock
                     // and the icon is shown instead.
                     bool has = Native.DwmQueryThumbnailSourceSize(c.Thumb, out src) == 0 && src.cx > 0 && src.cy > 60;
                     var props = new DWM_THUMBNAIL_PROPERTIES();
-                    props.dwFlags = DWM.TNP_RECTDESTINATION | DWM.TNP_OPACITY | DWM.TNP_VISIBLE | DWM.TNP_SOURCECLIENTAREAONLY;
+                    props.dwFlags = Native.DWM_TNP_RECTDESTINATION | Native.DWM_TNP_OPACITY | Native.DWM_TNP_VISIBLE | Native.DWM_TNP_SOURCECLIENTAREAONLY;
                     props.opacity = 255;
                     props.fVisible = has ? 1 : 0;
                     props.fSourceClientAreaOnly = 0;

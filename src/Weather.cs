@@ -460,4 +460,34 @@ namespace MultiDock
             return new Image { Width = size, Height = size, Source = Picture(code, day) };
         }
     }
+
+    /// <summary>
+    /// One reading, replaced whole and never changed once published. A new one is safe to read
+    /// before any fetch: Has and Tried are false and the lists are empty.
+    /// </summary>
+    public class WeatherState
+    {
+        public bool Has, Tried, Celsius, Day;
+        public string Place = "";
+        public DateTime At;
+        public double Temp, Feels, Wind;
+        public int Humidity, Code, Version;
+        public List<WeatherHour> Hours = new List<WeatherHour>();
+        public List<WeatherDay> Days = new List<WeatherDay>();
+    }
+
+    public class WeatherHour
+    {
+        public DateTime Time;
+        public double Temp;
+        public int Code;
+        public bool Day;
+    }
+
+    public class WeatherDay
+    {
+        public DateTime Date;
+        public double Hi, Lo;
+        public int Code;
+    }
 }
