@@ -21,8 +21,9 @@ namespace MultiDock
         public static DateTime EndUtc;
         public static string Label = "";
 
-        // "2 hours 30min", "25dk", "45 min quick timer", "zamanlayici 10 dk"
-        static readonly Regex Part = new Regex(@"(\d+)\s*(h|hr|hrs|hour|hours|sa|saat|m|min|mins|minute|minutes|dk|dakika|s|sec|secs|second|seconds|sn|saniye)?", RegexOptions.IgnoreCase);
+        // "2 hours 30min", "25dk", "45 min quick timer", "zamanlayici 10 dk". Longer units come
+        // first, since the first alternative that fits wins: "min" must not stop at "m".
+        static readonly Regex Part = new Regex(@"(\d+)\s*(hours|hour|hrs|hr|h|saat|saniye|sa|minutes|minute|mins|min|m|dakika|dk|seconds|second|secs|sec|sn|s)?", RegexOptions.IgnoreCase);
 
         static readonly string[] Keywords = { "timer", "pomodoro", "zamanlayici", "zamanlayıcı", "zaman", "sure", "süre", "countdown", "focus", "odak", "odaklan" };
 
