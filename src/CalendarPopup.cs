@@ -55,19 +55,10 @@ namespace MultiDock
             Width = 7 * 34 + 32 + 2;
             Height = 14 + 22 + 8 + rows * 30 + 14 + 2;
 
-            Widgets.Place(this, dock, item);
-            dock.PopupOpen = true;
-            dock.Calm();
-            // This undoes what the constructor set on the dock.
-            Closed += (s, e) =>
-            {
-                dock.PopupOpen = false;
-                dock.Kick();
-                // Only clear the slot if it still points here, so the closing panel never drops
-                // the reference to a newer one.
-                if (current == this) current = null;
-            };
-            Loaded += (s, e) => Activate();
+            OverItem(dock, item);
+            // Only clear the slot if it still points here, so the closing panel never drops the
+            // reference to a newer one.
+            Closed += (s, e) => { if (current == this) current = null; };
         }
 
         // Today gets the red of the calendar tile's weekday, with white text.

@@ -47,6 +47,17 @@ public class GlassWindow : Window {
     }
 
     /// <summary>
+    /// A dock popup sits over its item, and the dock stays calm and shown until it closes.
+    /// </summary>
+    protected void OverItem(DockWindow dock, DockItem item) {
+        Widgets.Place(this, dock, item);
+        dock.PopupOpen = true;
+        dock.Calm();
+        Closed += delegate (object sender, EventArgs args) { dock.PopupOpen = false; dock.Kick(); };
+        Loaded += delegate (object sender, RoutedEventArgs args) { Activate(); };
+    }
+
+    /// <summary>
     /// The window handle exists only from here on, so native styling cannot go in the constructor.
     /// The tint differs between dark and light themes.
     /// </summary>

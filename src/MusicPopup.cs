@@ -46,20 +46,10 @@ namespace MultiDock
             timer.Tick += (s, e) => Fill();
             timer.Start();
 
-            Widgets.Place(this, dock, item);
-            dock.PopupOpen = true;
-            dock.Calm();
-            // This undoes what the constructor set on the dock and stops polling.
-            Closed += (s, e) =>
-            {
-                timer.Stop();
-                dock.PopupOpen = false;
-                dock.Kick();
-                // Only clear the slot if it still points here, so the closing panel never drops
-                // the reference to a newer one.
-                if (current == this) current = null;
-            };
-            Loaded += (s, e) => Activate();
+            OverItem(dock, item);
+            // Only clear the slot if it still points here, so the closing panel never drops the
+            // reference to a newer one.
+            Closed += (s, e) => { timer.Stop(); if (current == this) current = null; };
         }
 
         // Rebuilds the panel only when the version changes, not on every tick.

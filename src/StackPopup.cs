@@ -71,19 +71,10 @@ namespace MultiDock
             body.Children.Add(new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = list });
             Root.Child = body;
 
-            Widgets.Place(this, dock, item);
-            dock.PopupOpen = true;
-            dock.Calm();
-            // This undoes what the constructor set on the dock.
-            Closed += (s, e) =>
-            {
-                dock.PopupOpen = false;
-                dock.Kick();
-                // Only clear the slot if it still points here, so the closing stack never drops
-                // the reference to a newer one.
-                if (current == this) current = null;
-            };
-            Loaded += (s, e) => Activate();
+            OverItem(dock, item);
+            // Only clear the slot if it still points here, so the closing stack never drops the
+            // reference to a newer one.
+            Closed += (s, e) => { if (current == this) current = null; };
         }
 
         // One clickable line: icon and name, opening path.
