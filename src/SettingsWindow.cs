@@ -273,7 +273,7 @@ namespace MultiDock
             Row("Ctrl + Alt + ↑ shows all windows", "Mission Control: every open window as a live thumbnail. Click one to jump to it.",
                 Toggle(cfg.MissionControl, v => { cfg.MissionControl = v; Program.SyncHotkey(); Program.SaveSoon(); }));
             Row("Top-left hot corner opens Mission Control", "Nudge the pointer into the top-left corner of the main screen to show all windows.",
-                Toggle(cfg.HotCorners, v => { cfg.HotCorners = v; Program.SaveSoon(); }));
+                Toggle(cfg.HotCorners, v => { cfg.HotCorners = v; Program.SyncTimers(); Program.SaveSoon(); }));
             Row("Ctrl + Alt + V remembers what you copy", "Clipboard history: the last text and images you copied, kept only in memory and forgotten when MultiDock closes.",
                 Toggle(cfg.ClipboardHistory, v => { cfg.ClipboardHistory = v; Program.SyncHotkey(); Program.SaveSoon(); }));
             Card("Island");
