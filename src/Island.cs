@@ -29,7 +29,9 @@ public class Island : Window
     // exist -- which makes the pill grow to wrap it, holds for a few seconds
     // while it reads and then settles back. Tapping the note opens the app.
     // Not tapping lets it go, and the next one along takes its place.
-    const double WinW = 500, WinH = 470;
+    // The tallest panel (music, Focus and three recent notes) is 538 high; growing from 32 it
+    // overshoots by up to about 6%, to near 570, and sits TopGap down.
+    const double WinW = 500, WinH = 580;
     const double NoteW = 404, NoteH = 84, RecentH = 42;
     const double TopGap = 6;
     const double FullW = 424;
