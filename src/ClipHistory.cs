@@ -75,9 +75,13 @@ namespace MultiDock
             catch { }
         }
 
-        /// <summary>Put an item back on the clipboard. The dock does the pasting.</summary>
-        public static void Apply(Clip c)
+        /// <summary>
+        /// Put an item back on the clipboard. The dock does the pasting. False when the write
+        /// failed, so the caller does not paste what was there before.
+        /// </summary>
+        public static bool Apply(Clip c)
         {
+            bool ok = true;
             try
             {
                 // The flag is set before writing, so the change this write causes is ignored. If
@@ -86,13 +90,14 @@ namespace MultiDock
                 if (c.IsImage && c.Image != null) Clipboard.SetImage(c.Image);
                 else Clipboard.SetText(c.Text ?? "");
             }
-            catch { ignoreNext = false; }
+            catch { ignoreNext = false; ok = false; }
 
             // Chosen once, it goes to the top so it is what ctrl+V gives next time too.
             items.Remove(c);
             // This happens even when the clipboard write failed. If c had already been trimmed
             // from the list, Remove does nothing and c is added back.
             items.Insert(0, c);
+            return ok;
         }
 
         /// <summary>

@@ -299,7 +299,9 @@ namespace MultiDock
             // here.
             if (i < 0 || i >= shown.Count) return;
             var c = shown[i];
-            ClipHistory.Apply(c);
+            // Another program holding the clipboard makes the write fail: the list stays open and
+            // nothing is pasted.
+            if (!ClipHistory.Apply(c)) return;
 
             // Give the keyboard back to whatever was in front, then paste into it.
             var to = prevFg;

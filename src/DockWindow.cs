@@ -1354,7 +1354,11 @@ namespace MultiDock {
                         menu.Items.Add(Mi("Open in File Explorer", () => Click(it, true)));
                     } else {
                         menu.Items.Add(Mi(it.Wins.Count > 0 ? "New window" : "Open", () => {
-                            try { Shell.Open(it.Cfg.Path); if (it.Wins.Count == 0) StartBounce(it); } catch { }
+                            try { Shell.Open(it.Cfg.Path); if (it.Wins.Count == 0) StartBounce(it); }
+                            catch (Exception ex) {
+                                MessageBox.Show("Could not open \"" + it.Cfg.Name + "\".\n\n" + ex.Message, "MultiDock",
+                                    MessageBoxButton.OK, MessageBoxImage.Warning);
+                            }
                         }));
                     }
                     if (it.Transient) {

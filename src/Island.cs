@@ -1130,11 +1130,11 @@ public class Island : Window
             else Go(0);
         }
 
-        double wideWidth;
+        double wideWidth = compactWidth;
         // While music shows, the compact width is fixed at the value of MusicH, 150, instead of
-        // being measured.
+        // being measured. A collapsed row (panel or note showing) measures 0, so it keeps its width.
         if (music) wideWidth = MusicH;              // the music row is always that size
-        else
+        else if (compact.Visibility == Visibility.Visible)
         {
             // Measuring with unlimited width gives the row's natural width. Adding 4 and flooring
             // at 96 keeps a short time or temperature from making a pill narrower than 96.

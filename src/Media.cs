@@ -272,14 +272,22 @@ namespace MultiDock
         {
             var stream = Wait(reference.OpenReadAsync());
             if (stream == null) return null;
-            // The cut to uint happens before the limit check.
-            uint size = (uint)stream.Size;
-            // The limit is 12,000,000 bytes.
-            if (size == 0 || size > 12000000) return null;
-            var reader = new Windows.Storage.Streams.DataReader(stream.GetInputStreamAt(0));
-            Wait(reader.LoadAsync(size));
-            var bytes = new byte[size];
-            reader.ReadBytes(bytes);
+            byte[] bytes;
+            // The stream and the reader hold native handles, so both are closed here, not left to
+            // the finalizer. Closing the reader closes the input stream it reads.
+            using (stream)
+            {
+                // The cut to uint happens before the limit check.
+                uint size = (uint)stream.Size;
+                // The limit is 12,000,000 bytes.
+                if (size == 0 || size > 12000000) return null;
+                using (var reader = new Windows.Storage.Streams.DataReader(stream.GetInputStreamAt(0)))
+                {
+                    Wait(reader.LoadAsync(size));
+                    bytes = new byte[size];
+                    reader.ReadBytes(bytes);
+                }
+            }
             var img = new BitmapImage();
             img.BeginInit();
             // OnLoad reads all bytes during EndInit, so the image does not depend on the stream

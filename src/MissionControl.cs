@@ -65,8 +65,9 @@ namespace MultiDock
         MissionControl(List<WinInfo> wins)
         {
             WindowStyle = WindowStyle.None;
-            // WPF requires WindowStyle.None for AllowsTransparency.
-            AllowsTransparency = true;
+            // Not layered: DWM draws no thumbnails on a per-pixel transparent window. The see-through
+            // dim comes from the blur set in OnSourceInitialized, as on the dock's backdrop plate.
+            AllowsTransparency = false;
             Background = Brushes.Transparent;
             ShowInTaskbar = false;
             Topmost = true;
@@ -305,6 +306,8 @@ namespace MultiDock
             self = new WindowInteropHelper(this).Handle;
             // A tool window is kept out of Alt+Tab.
             Native.AddExStyle(self, Native.WS_EX_TOOLWINDOW);
+            HwndSource.FromHwnd(self).CompositionTarget.BackgroundColor = Colors.Transparent;
+            Native.SetBlur(self, true, 0x30201C1C);
         }
     }
 }
