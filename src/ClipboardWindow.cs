@@ -316,8 +316,8 @@ namespace MultiDock
                     System.Threading.Thread.Sleep(110);
                     Native.keybd_event(0x11, 0, 0, UIntPtr.Zero);          // Ctrl down
                     Native.keybd_event(0x56, 0, 0, UIntPtr.Zero);          // V down
-                    Native.keybd_event(0x56, 0, 2, UIntPtr.Zero);          // V up
-                    Native.keybd_event(0x11, 0, 2, UIntPtr.Zero);          // Ctrl up
+                    Native.keybd_event(0x56, 0, Native.KEYEVENTF_KEYUP, UIntPtr.Zero);        // V up
+                    Native.keybd_event(0x11, 0, Native.KEYEVENTF_KEYUP, UIntPtr.Zero);        // Ctrl up
                 }
                 catch { }
             });

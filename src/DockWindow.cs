@@ -256,7 +256,7 @@ namespace MultiDock {
             var it = new DockItem { Cfg = c };
             if (c.Separator) return it;
             string kind = c.Kind ?? "", path = c.Path ?? "";
-            if (kind == "trash") it.IconPath = "::{645FF040-5081-101B-9F08-00AA002F954E}";
+            if (kind == "trash") it.IconPath = Icons.TrashPath;
             else if (kind != "") it.IconPath = "tile:" + kind;
             else {
                 it.IconPath = path;
@@ -886,7 +886,7 @@ namespace MultiDock {
             if (trash != trashFull) {
                 trashFull = trash;
                 // drop the cached recycle bin icon so the full/empty look shows up
-                Icons.Forget("::{645FF040-5081-101B-9F08-00AA002F954E}");
+                Icons.Forget(Icons.TrashPath);
                 changed = true;
             }
             // No rebuild while an item is dragged, because SyncItems would reset the list the drag
@@ -1061,8 +1061,8 @@ namespace MultiDock {
             DockItem it = HitItem(a, b);
             if (it == null || !it.IsIcon) return;
             // Middle click opens a new instance, except on the music widget, where it sends
-            // Media.Send(1).
-            if (it.Cfg.Kind == "w-music") { Media.Send(1); return; }
+            // Media.Send(Media.Toggle).
+            if (it.Cfg.Kind == "w-music") { Media.Send(Media.Toggle); return; }
             Click(it, true);
         }
 
@@ -1335,9 +1335,9 @@ namespace MultiDock {
                     empty.IsEnabled = trashFull;
                     menu.Items.Add(empty);
                 } else if (kind == "w-music") {
-                    menu.Items.Add(Mi("Play / Pause", () => Media.Send(1)));
-                    menu.Items.Add(Mi("Next", () => Media.Send(2)));
-                    menu.Items.Add(Mi("Previous", () => Media.Send(3)));
+                    menu.Items.Add(Mi("Play / Pause", () => Media.Send(Media.Toggle)));
+                    menu.Items.Add(Mi("Next", () => Media.Send(Media.Next)));
+                    menu.Items.Add(Mi("Previous", () => Media.Send(Media.Prev)));
                     menu.Items.Add(Mi("Show player", () => Click(it, false)));
                 } else if (kind != "") {
                     menu.Items.Add(Mi("Open", () => Click(it, false)));

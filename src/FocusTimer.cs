@@ -293,7 +293,7 @@ namespace MultiDock
         {
             base.OnSourceInitialized(e);
             IntPtr h = new WindowInteropHelper(this).Handle;
-            Native.AddExStyle(h, 0x80);
+            Native.AddExStyle(h, Native.WS_EX_TOOLWINDOW);
             Native.SetBlur(h, true, unchecked((int)0x90181818));
             Native.RoundCorners(h, true);
         }

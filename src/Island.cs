@@ -41,8 +41,7 @@ public class Island : Window
     const double ControlsH = 46;
 
     // Windows' own shortcuts for quick settings and the notification centre.
-    const byte VK_LWIN = 0x5B, VK_A = 0x41, VK_N = 0x4E;
-    const uint KEYUP = 0x0002;
+    const byte VK_A = 0x41, VK_N = 0x4E;
 
     // The rest of the app reaches in here to push a note, check whether the
     // island is on, or make it get out of the way.
@@ -325,9 +324,9 @@ public class Island : Window
         Grid.SetRow(prog, 1); musicBlock.Children.Add(prog);
 
         var keys = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
-        keys.Children.Add(Key(0xE892, 17, () => { Media.Send(3); }, out _));
-        keys.Children.Add(Key(0xE768, 26, () => { Media.Send(1); }, out var playHolder));
-        keys.Children.Add(Key(0xE893, 17, () => { Media.Send(2); }, out _));
+        keys.Children.Add(Key(0xE892, 17, () => { Media.Send(Media.Prev); }, out _));
+        keys.Children.Add(Key(0xE768, 26, () => { Media.Send(Media.Toggle); }, out var playHolder));
+        keys.Children.Add(Key(0xE893, 17, () => { Media.Send(Media.Next); }, out _));
         Grid.SetRow(keys, 2); musicBlock.Children.Add(keys); fPlay = playHolder;
         full.Children.Add(musicBlock);
 
@@ -631,10 +630,10 @@ public class Island : Window
     {
         try
         {
-            Native.keybd_event(VK_LWIN, 0, 0, UIntPtr.Zero);
+            Native.keybd_event(Native.VK_LWIN, 0, 0, UIntPtr.Zero);
             Native.keybd_event(key, 0, 0, UIntPtr.Zero);
-            Native.keybd_event(key, 0, KEYUP, UIntPtr.Zero);
-            Native.keybd_event(VK_LWIN, 0, KEYUP, UIntPtr.Zero);
+            Native.keybd_event(key, 0, Native.KEYEVENTF_KEYUP, UIntPtr.Zero);
+            Native.keybd_event(Native.VK_LWIN, 0, Native.KEYEVENTF_KEYUP, UIntPtr.Zero);
         }
         catch (Exception ex) { Program.Log("island combo: " + ex.Message); }
     }

@@ -126,9 +126,9 @@ namespace MultiDock
             // third.
             byte key =
                 (byte)(cmd == Next ? 0xB0 : cmd == Prev ? 0xB1 : 0xB3);
-            // A key-down event followed by a key-up event (flag 2).
+            // A key-down event followed by a key-up event.
             Native.keybd_event(key, 0, 0, UIntPtr.Zero);
-            Native.keybd_event(key, 0, 2, UIntPtr.Zero);
+            Native.keybd_event(key, 0, Native.KEYEVENTF_KEYUP, UIntPtr.Zero);
         }
 
         // Blocks for up to three seconds; gives the default value when the

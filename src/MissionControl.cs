@@ -253,7 +253,7 @@ namespace MultiDock
             foreach (Cell c in cells) {
                 if (c.Thumb == IntPtr.Zero) continue;
                 try {
-                    TSIZE src;
+                    SIZE src;
                     // A source reporting no size gets its thumbnail hidden.
                     bool has = Native.DwmQueryThumbnailSourceSize(c.Thumb, out src) == 0 && src.cx > 0 && src.cy > 0;
                     DWM_THUMBNAIL_PROPERTIES p = new DWM_THUMBNAIL_PROPERTIES();

@@ -17,7 +17,7 @@ public struct POINT { public int X, Y; }
 public struct RECT { public int Left, Top, Right, Bottom; }
 
 [StructLayout(LayoutKind.Sequential)]
-public struct TSIZE { public int cx, cy; }
+public struct SIZE { public int cx, cy; }
 
 [StructLayout(LayoutKind.Sequential)]
 public struct APPBARDATA {
@@ -83,7 +83,7 @@ public static class Native {
                       DWM_TNP_SOURCECLIENTAREAONLY = 0x10;
     public const byte VK_LWIN = 0x5B;
     public const uint KEYEVENTF_KEYUP = 0x0002;
-    public const uint PROCESS_QUERY_LIMITED = 0x1000;
+    public const uint PROCESS_QUERY_LIMITED_INFORMATION = 0x1000;
     public const int ERROR_SUCCESS = 0;
     public const uint GW_OWNER = 4;
     public const int DWMWA_CLOAKED = 14;
@@ -139,7 +139,7 @@ public static class Native {
     [DllImport("dwmapi.dll")] public static extern int DwmRegisterThumbnail(IntPtr dest, IntPtr src, out IntPtr thumb);
     [DllImport("dwmapi.dll")] public static extern int DwmUnregisterThumbnail(IntPtr thumb);
     [DllImport("dwmapi.dll")] public static extern int DwmUpdateThumbnailProperties(IntPtr thumb, ref DWM_THUMBNAIL_PROPERTIES p);
-    [DllImport("dwmapi.dll")] public static extern int DwmQueryThumbnailSourceSize(IntPtr thumb, out TSIZE size);
+    [DllImport("dwmapi.dll")] public static extern int DwmQueryThumbnailSourceSize(IntPtr thumb, out SIZE size);
 
     [DllImport("kernel32.dll")] public static extern IntPtr OpenProcess(uint access, bool inherit, uint pid);
     [DllImport("kernel32.dll")] public static extern bool CloseHandle(IntPtr h);

@@ -213,7 +213,7 @@ namespace MultiDock
                 if (c.Thumb == IntPtr.Zero) continue;
                 try
                 {
-                    TSIZE src;
+                    SIZE src;
                     // A thumbnail with no source size, or one only 60 px tall or less, is hidden
                     // and the icon is shown instead.
                     bool has = Native.DwmQueryThumbnailSourceSize(c.Thumb, out src) == 0 && src.cx > 0 && src.cy > 60;

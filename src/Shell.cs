@@ -215,7 +215,7 @@ namespace MultiDock
             string exe = null, aumid = null;
             // If the process cannot be opened, both fields stay null and that result is cached as
             // well.
-            IntPtr h = Native.OpenProcess(Native.PROCESS_QUERY_LIMITED, false, pid);
+            IntPtr h = Native.OpenProcess(Native.PROCESS_QUERY_LIMITED_INFORMATION, false, pid);
             if (h != IntPtr.Zero)
             {
                 try
