@@ -112,10 +112,10 @@ namespace MultiDock
             Grid.SetColumn(box, 1);
             search.Children.Add(box);
 
-            var count = new TextBlock { Text = "Clipboard history", Foreground = Sub, FontSize = 11.5,
-                                        VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 16, 0) };
-            Grid.SetColumn(count, 2);
-            search.Children.Add(count);
+            var caption = new TextBlock { Text = "Clipboard history", Foreground = Sub, FontSize = 11.5,
+                                          VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 16, 0) };
+            Grid.SetColumn(caption, 2);
+            search.Children.Add(caption);
 
             stack.Children.Add(search);
 
@@ -236,11 +236,10 @@ namespace MultiDock
                 Padding = new Thickness(10, 0, 12, 0),
                 Cursor = Cursors.Hand,
             };
-            int idx = index;
             // Paint rebuilds every row, so it only runs when the hovered row is not already
             // selected.
-            b.MouseEnter += delegate { if (sel != idx) { sel = idx; Paint(); } };
-            b.MouseLeftButtonUp += delegate { Paste(idx); };
+            b.MouseEnter += delegate { if (sel != index) { sel = index; Paint(); } };
+            b.MouseLeftButtonUp += delegate { Paste(index); };
 
             var grid = new Grid();
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(46) });

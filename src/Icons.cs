@@ -43,13 +43,13 @@ namespace MultiDock {
             string key = path.ToLowerInvariant();
             lock (gate) {
                 masters.Remove(key);
-                List<string> sizes = new List<string>();
+                List<string> stale = new List<string>();
                 foreach (string k in prepared.Keys) {
                     // Prepared keys are the path key, "|" and the size, so this drops every size
                     // cached for the path.
-                    if (k.StartsWith(key + "|")) sizes.Add(k);
+                    if (k.StartsWith(key + "|")) stale.Add(k);
                 }
-                foreach (string k in sizes) prepared.Remove(k);
+                foreach (string k in stale) prepared.Remove(k);
             }
         }
 
@@ -158,37 +158,37 @@ namespace MultiDock {
                     // flat legacy icon without alpha: treat it as opaque
                     for (int at = 3; at < buf.Length; at += 4) buf[at] = 255;
                 } else {
-                    bool premul = false;
-                    for (int px4 = 0; px4 < buf.Length; px4 += 4) {
-                        byte a = buf[px4 + 3];
+                    bool straight = false;
+                    for (int at = 0; at < buf.Length; at += 4) {
+                        byte a = buf[at + 3];
                         // Premultiplied data never has a colour channel above its alpha, so one
                         // such pixel means straight alpha, which is multiplied in here because
                         // Pbgra32 expects premultiplied bytes.
-                        if (buf[px4] > a || buf[px4 + 1] > a || buf[px4 + 2] > a) { premul = true; break; }
+                        if (buf[at] > a || buf[at + 1] > a || buf[at + 2] > a) { straight = true; break; }
                     }
-                    if (premul) {
-                        for (int px4 = 0; px4 < buf.Length; px4 += 4) {
-                            int a = buf[px4 + 3];
+                    if (straight) {
+                        for (int at = 0; at < buf.Length; at += 4) {
+                            int a = buf[at + 3];
                             // For example a channel of 200 at alpha 128 becomes 200 * 128 / 255 =
                             // 100.
-                            buf[px4] = (byte)(buf[px4] * a / 255);
-                            buf[px4 + 1] = (byte)(buf[px4 + 1] * a / 255);
-                            buf[px4 + 2] = (byte)(buf[px4 + 2] * a / 255);
+                            buf[at] = (byte)(buf[at] * a / 255);
+                            buf[at + 1] = (byte)(buf[at + 1] * a / 255);
+                            buf[at + 2] = (byte)(buf[at + 2] * a / 255);
                         }
                     }
                 }
                 BitmapSource src = BitmapSource.Create(w, h, 96, 96, PixelFormats.Pbgra32, null, buf, w * 4);
                 int minX = w, minY = h, maxX = -1, maxY = -1;
-                for (int py4 = 0; py4 < h; py4++) {
-                    int row = py4 * w * 4;
+                for (int y = 0; y < h; y++) {
+                    int row = y * w * 4;
                     for (int x = 0; x < w; x++) {
                         // Alpha above 10 counts as ink, so faint halos do not widen the bounding
                         // box.
                         if (buf[row + x * 4 + 3] > 10) {
                             if (x < minX) minX = x;
                             if (x > maxX) maxX = x;
-                            if (py4 < minY) minY = py4;
-                            if (py4 > maxY) maxY = py4;
+                            if (y < minY) minY = y;
+                            if (y > maxY) maxY = y;
                         }
                     }
                 }

@@ -81,7 +81,7 @@ namespace MultiDock
         private bool closing;
 
         private static readonly Brush Fg = new SolidColorBrush(Color.FromRgb(242, 242, 245));
-        private static readonly Brush Sub = new SolidColorBrush(Color.FromRgb(154, 154, 164));
+        private static readonly Brush SubFg = new SolidColorBrush(Color.FromRgb(154, 154, 164));
         private static readonly Brush SelBg = new SolidColorBrush(Color.FromArgb(51, 255, 255, 255));
 
         private static readonly string[,] Settings = {
@@ -143,7 +143,7 @@ namespace MultiDock
                 Text = ((char)0xE721).ToString(),
                 FontFamily = Ui.Res("IconFont"),
                 FontSize = 22,
-                Foreground = Sub,
+                Foreground = SubFg,
                 HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
                 VerticalAlignment = System.Windows.VerticalAlignment.Center
             };
@@ -321,11 +321,10 @@ namespace MultiDock
                 Cursor = System.Windows.Input.Cursors.Hand
             };
 
-            int idx = index;
             // Paint recreates every row, and the new row under the mouse fires MouseEnter again.
             // The sel check stops that from repainting forever.
-            row.MouseEnter += delegate { if (sel != idx) { sel = idx; Paint(); } };
-            row.MouseLeftButtonUp += delegate { Launch(idx); };
+            row.MouseEnter += delegate { if (sel != index) { sel = index; Paint(); } };
+            row.MouseLeftButtonUp += delegate { Launch(index); };
 
             Grid g = new Grid();
             g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(46) });
@@ -350,7 +349,7 @@ namespace MultiDock
                 TextBlock sub = new TextBlock
                 {
                     Text = h.Sub,
-                    Foreground = Sub,
+                    Foreground = SubFg,
                     FontSize = 12,
                     TextTrimming = TextTrimming.CharacterEllipsis,
                     Margin = new Thickness(0, 1, 0, 0)
@@ -446,8 +445,7 @@ namespace MultiDock
                     Glyph = 0xECAA,
                     Tint = Color.FromRgb(10, 132, 255)
                 };
-                string path = e.Path;
-                h.Run = delegate { Shell.Open(path); };
+                h.Run = delegate { Shell.Open(e.Path); };
                 try { h.Img = Icons.Master(e.Path); } catch { }
                 cand.Add(h);
             }
@@ -462,15 +460,14 @@ namespace MultiDock
         private void AddCalc(string q)
         {
             // only digits and operators, anything else is left to the other sources
-            bool arith = false, hasDigit = false, hasOp = false;
+            bool hasDigit = false, hasOp = false;
             foreach (char ch in q)
             {
                 if (Char.IsDigit(ch)) hasDigit = true;
                 else if (ch == '+' || ch == '*' || ch == '/' || ch == '%' || ch == '-') hasOp = true;
                 else if (ch != '.' && ch != ',' && ch != '(' && ch != ')' && ch != ' ') return;
             }
-            arith = hasDigit && hasOp;
-            if (!arith) return;
+            if (!(hasDigit && hasOp)) return;
 
             try
             {
@@ -511,9 +508,7 @@ namespace MultiDock
                 Tint = Color.FromRgb(48, 209, 88),
                 Score = 1800
             };
-            int s = secs;
-            string lab = label;
-            h.Run = delegate { FocusTimer.Start(s, lab); };
+            h.Run = delegate { FocusTimer.Start(secs, label); };
             hits.Add(h);
         }
 
@@ -618,8 +613,7 @@ namespace MultiDock
                         Score = 1500
                     };
                     if (string.IsNullOrEmpty(h.Title)) h.Title = expanded;
-                    string open = expanded;
-                    h.Run = delegate { Shell.Open(open); };
+                    h.Run = delegate { Shell.Open(expanded); };
                     try { h.Img = Icons.Master(expanded); } catch { }
                     hits.Add(h);
                     // An existing path is never also offered as a web address.
@@ -697,8 +691,7 @@ namespace MultiDock
                                     Tint = Color.FromRgb(48, 176, 88)
                                 };
                                 h.Score = 300 + Match(h.Title, q.ToLowerInvariant());
-                                string open = path;
-                                h.Run = delegate { Shell.Open(open); };
+                                h.Run = delegate { Shell.Open(path); };
                                 found.Add(h);
                             }
                         }

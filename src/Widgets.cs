@@ -135,8 +135,7 @@ namespace MultiDock
 
             // Notifications only run while the island is there to show them
             // and its notes setting (Store.Cfg.IslandNotes) is on.
-            bool wantNotifs = island && Store.Cfg.IslandNotes;
-            Notifs.Wanted = wantNotifs;
+            Notifs.Wanted = island && Store.Cfg.IslandNotes;
             if (Notifs.Wanted) Notifs.Start();
 
             foreach (string kind in active)
@@ -263,7 +262,7 @@ namespace MultiDock
         static readonly Typeface Face =
             new Typeface(new FontFamily("Segoe UI Variable Display, Segoe UI"),
                          FontStyles.Normal, FontWeights.SemiBold, FontStretches.Normal);
-        static readonly Typeface Light =
+        static readonly Typeface Regular =
             new Typeface(new FontFamily("Segoe UI Variable Display, Segoe UI"),
                          FontStyles.Normal, FontWeights.Normal, FontStretches.Normal);
         static readonly Typeface Glyphs =
@@ -425,7 +424,7 @@ namespace MultiDock
             string dow = CultureInfo.CurrentCulture.DateTimeFormat
                 .GetAbbreviatedDayName(now.DayOfWeek).ToUpper(CultureInfo.CurrentCulture).TrimEnd('.');
             Centre(dc, Txt(dow, Face, 40, B(0xff, 0x3b, 0x30)), 128, 66);
-            Centre(dc, Txt(now.Day.ToString(), Light, 118, B(0x1c, 0x1c, 0x1e)), 128, 150);
+            Centre(dc, Txt(now.Day.ToString(), Regular, 118, B(0x1c, 0x1c, 0x1e)), 128, 150);
         }
 
         static void DrawMusic(DrawingContext dc)
