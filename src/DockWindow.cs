@@ -38,7 +38,7 @@ namespace MultiDock {
         Rectangle work;
 
         // animation
-        double magAmt, magTarget, cu;
+        double magAmt, magTarget, cursorA;
         double hideT, hideTarget;
         double curL0, pillA0, pillA1;
         bool animating;
@@ -115,7 +115,7 @@ namespace MultiDock {
             Native.AddExStyle(hwnd, Native.WS_EX_TOOLWINDOW);
             backdrop.SetTint(Dark);
             barMsg = Native.RegisterWindowMessage("MultiDockAppBar");
-            HwndSource.FromHwnd(hwnd).AddHook(hook);
+            HwndSource.FromHwnd(hwnd).AddHook(Hook);
             // The first placement is deferred to Loaded priority, after the window handle is set
             // up.
             Dispatcher.BeginInvoke(new Action(Reposition), System.Windows.Threading.DispatcherPriority.Loaded);
@@ -346,8 +346,8 @@ namespace MultiDock {
 
             thick = S + 2 * padB;
             rad = Math.Min(thick / 2, Math.Round(Cfg.Radius * thick / 2));
-            double sqMax = Program.Win11 ? 7 : 0;
-            inset = Cfg.Glass ? Math.Max(0, (rad - sqMax) * 0.293) + 0.5 : 0;
+            double backdropRadius = Program.Win11 ? 7 : 0;
+            inset = Cfg.Glass ? Math.Max(0, (rad - backdropRadius) * 0.293) + 0.5 : 0;
 
             // largest possible window along the edge while something is magnified
             double hm = 2.7 * (mag - 1) * S + 34;
@@ -368,12 +368,12 @@ namespace MultiDock {
                 // barRect comes from the SyncReserve call just above, so the two must stay in this
                 // order. Without the stretch, Place would set the dock beside its own strip
                 // instead of on it.
-                int l = work.Left, t = work.Top, r2 = work.Right, b = work.Bottom;
+                int l = work.Left, t = work.Top, r = work.Right, b = work.Bottom;
                 if (anchor == "Left") l = barRect.Left;
                 else if (anchor == "Top") t = barRect.Top;
-                else if (anchor == "Right") r2 = barRect.Right;
+                else if (anchor == "Right") r = barRect.Right;
                 else b = barRect.Bottom;
-                work = Rectangle.FromLTRB(l, t, r2, b);
+                work = Rectangle.FromLTRB(l, t, r, b);
             }
         }
 
@@ -464,7 +464,7 @@ namespace MultiDock {
             foreach (var d in Items) {
                 double s = 1;
                 if (d.IsIcon && magAmt > .001) {
-                    double dist = Math.Abs(cu - d.Pos) / radius;
+                    double dist = Math.Abs(cursorA - d.Pos) / radius;
                     if (dist < 1) {
                         double co = Math.Cos(dist * Math.PI / 2);
                         s = 1 + (mag - 1) * magAmt * co * co;
@@ -472,8 +472,8 @@ namespace MultiDock {
                 }
                 d.Scale = s;
             }
-            double f = Shift(cu);
-            // Subtracting Shift(cu) keeps the point under the pointer fixed while neighbours
+            double f = Shift(cursorA);
+            // Subtracting Shift(cursorA) keeps the point under the pointer fixed while neighbours
             // spread from it.
             foreach (var d in Items) d.Disp = d.Pos + Shift(d.Pos) - f;
             // The pill ends follow the animated curL0, so the pill eases to a new length after a
@@ -650,11 +650,11 @@ namespace MultiDock {
             ft.MaxLineCount = 1;
             ft.Trimming = TextTrimming.CharacterEllipsis;
             double w = Math.Ceiling(ft.Width) + 20, h = Math.Ceiling(ft.Height) + 9;
-            double along = gapEdge + padB + S * it.Scale + Bounce(it, S) + 10;
-            Rect lr = vertical ? R(it.Disp - h / 2, along, h, w) : R(it.Disp - w / 2, along, w, h);
+            double outward = gapEdge + padB + S * it.Scale + Bounce(it, S) + 10;
+            Rect lr = vertical ? R(it.Disp - h / 2, outward, h, w) : R(it.Disp - w / 2, outward, w, h);
             // The label is kept at least 2 DIP inside the window's side edges.
-            double minX = Math.Max(2, Math.Min(ActualWidth - lr.Width - 2, lr.X));
-            lr = new Rect(Snap(minX), Snap(lr.Y), lr.Width, lr.Height);
+            double labelX = Math.Max(2, Math.Min(ActualWidth - lr.Width - 2, lr.X));
+            lr = new Rect(Snap(labelX), Snap(lr.Y), lr.Width, lr.Height);
             dc.DrawRoundedRectangle(Frozen(dark ? Color.FromArgb(238, 38, 38, 42) : Color.FromArgb(244, 250, 250, 252)),
                 new Pen(Frozen(dark ? Color.FromArgb(64, 255, 255, 255) : Color.FromArgb(40, 0, 0, 0)), 1 / k), lr, 7, 7);
             dc.DrawText(ft, new Point(lr.X + 10, lr.Y + 4));
@@ -900,7 +900,7 @@ namespace MultiDock {
         void Track(Point p) {
             double a, b;
             ToAB(p, out a, out b);
-            cu = a;
+            cursorA = a;
             Compute();
             DockItem it = HitItem(a, b);
             bool busy = menuOpen || PopupOpen || moving || Program.DragItem != null;
@@ -1147,14 +1147,12 @@ namespace MultiDock {
         }
 
         public void AddApp(AppEntry app) {
-            var cfg = new ItemConfig { Name = app.Name, Path = app.Path, Target = app.Target ?? "", Kind = "" };
-            Cfg.Items.Add(cfg);
+            Cfg.Items.Add(new ItemConfig { Name = app.Name, Path = app.Path, Target = app.Target ?? "", Kind = "" });
             Apply();
         }
 
         void AddSpecial(string kind, string name) {
-            var cfg = new ItemConfig { Kind = kind, Name = name, Path = "" };
-            Cfg.Items.Add(cfg);
+            Cfg.Items.Add(new ItemConfig { Kind = kind, Name = name, Path = "" });
             Apply();
         }
 
@@ -1211,14 +1209,14 @@ namespace MultiDock {
             } catch { }
             Ghost.Hide();
 
-            bool crossed = Program.DragItem == null; // handled by a drop into a dock
+            bool dropped = Program.DragItem == null; // handled by a drop into a dock
             Program.DragItem = null;
             Program.DragSource = null;
             dragHidden = null;
             dropIndex = -1;
             // removal happens where a real drop went somewhere; cancels and drags off the
             // edge onto empty screen leave the dock exactly as it was
-            if (!crossed && !escaped && !it.Transient && !Program.PointerOverAnyDock())
+            if (!dropped && !escaped && !it.Transient && !Program.PointerOverAnyDock())
                 Cfg.Items.Remove(it.Cfg);
             Apply();
         }
@@ -1243,8 +1241,7 @@ namespace MultiDock {
             bool isFiles = e.Data.GetDataPresent(DataFormats.FileDrop);
             if (!isItem && !isFiles) { e.Effects = DragDropEffects.None; return; }
             double a, b;
-            Point wp = e.GetPosition(this);
-            ToAB(wp, out a, out b);
+            ToAB(e.GetPosition(this), out a, out b);
             bool overTrash = false;
             // Only external files can target the Recycle Bin item. Over it dropIndex is -1, so no
             // gap opens.
@@ -1342,8 +1339,7 @@ namespace MultiDock {
                 } else if (kind != "") {
                     menu.Items.Add(Mi("Open", () => Click(it, false)));
                 } else {
-                    foreach (var w in it.Wins) {
-                        var win = w;
+                    foreach (var win in it.Wins) {
                         // Titles over 48 characters are cut to 46 plus an ellipsis.
                         string t = win.Title.Length > 48 ? win.Title.Substring(0, 46) + "…" : win.Title;
                         menu.Items.Add(Mi(t, () => Shell.Activate(win.Hwnd)));
@@ -1363,8 +1359,7 @@ namespace MultiDock {
                     }
                     if (it.Transient) {
                         menu.Items.Add(Mi("Keep in dock", () => {
-                            var cfg = new ItemConfig { Name = it.Cfg.Name, Path = it.Cfg.Path, Target = it.Cfg.Target, Kind = "" };
-                            Cfg.Items.Add(cfg);
+                            Cfg.Items.Add(new ItemConfig { Name = it.Cfg.Name, Path = it.Cfg.Path, Target = it.Cfg.Target, Kind = "" });
                             // The running entry is removed at once so it does not show beside its
                             // new pinned copy. The pinned item claims its windows on the next
                             // poll.
@@ -1413,8 +1408,7 @@ namespace MultiDock {
             menu.Items.Add(widgetAdd);
 
             var pos = Mi("Position", null);
-            foreach (string edge in new[] { "Bottom", "Top", "Left", "Right" }) {
-                string ed = edge;
+            foreach (string ed in new[] { "Bottom", "Top", "Left", "Right" }) {
                 pos.Items.Add(Mi(ed, () => { Cfg.Edge = ed; Apply(); }, Cfg.Edge == ed));
             }
             pos.Items.Add(new Separator());
@@ -1452,13 +1446,12 @@ namespace MultiDock {
             // Screen position of the resting pill's top-left corner, the point a floating dock
             // stores.
             double x = Left + pill.X, y = Top + pill.Y;
-            bool wasVert = vertical;
             // move it off the edge it was docked to
             if (anchor == "Bottom") y -= 60;
             else if (anchor == "Top") y += 60;
             else if (anchor == "Left") x += 60;
             else x -= 60;
-            Cfg.Vertical = wasVert;
+            Cfg.Vertical = vertical;
             Cfg.X = x;
             Cfg.Y = y;
             Cfg.Edge = "Free";
@@ -1488,7 +1481,7 @@ namespace MultiDock {
 
         // ----- hook ------------------------------------------------------------------------
 
-        IntPtr hook(IntPtr h, int msg, IntPtr wp, IntPtr lp, ref bool handled) {
+        IntPtr Hook(IntPtr h, int msg, IntPtr wp, IntPtr lp, ref bool handled) {
             if (barOn && msg == barMsg && wp.ToInt32() == Native.ABN_POSCHANGED) {
                 // the reservation moved; claim our space again, deferred out of the callback and forced
                 Dispatcher.BeginInvoke(new Action(delegate { barForce = true; Reposition(); }), System.Windows.Threading.DispatcherPriority.Background);
