@@ -192,7 +192,7 @@ public class Island : Window
 
     private Island()
     {
-        // WPF allows a transparent window only with no window style. The fixed 500×470 window is
+        // WPF allows a transparent window only with no window style. The fixed 500×580 window is
         // mostly transparent, with the pill drawn inside it.
         WindowStyle = WindowStyle.None; AllowsTransparency = true;
         Background = Brushes.Transparent; ShowInTaskbar = false;
@@ -314,8 +314,7 @@ public class Island : Window
         prog.Children.Add(fPos); Grid.SetColumn(fDur, 2); prog.Children.Add(fDur);
 
         fTrack.Height = 5; fTrack.VerticalAlignment = VerticalAlignment.Center;
-        var fTrackBg = new Border { CornerRadius = new CornerRadius(2.5), Background = TrackBg };
-        fTrack.Children.Add(fTrackBg);
+        fTrack.Children.Add(new Border { CornerRadius = new CornerRadius(2.5), Background = TrackBg });
         fFill.CornerRadius = new CornerRadius(2.5);
         fFill.HorizontalAlignment = HorizontalAlignment.Left;
         fFill.Width = 0; fFill.Background = Brushes.White;
@@ -325,16 +324,16 @@ public class Island : Window
 
         var keys = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
         keys.Children.Add(Key(0xE892, 17, () => { Media.Send(Media.Prev); }, out _));
-        keys.Children.Add(Key(0xE768, 26, () => { Media.Send(Media.Toggle); }, out var playHolder));
+        keys.Children.Add(Key(0xE768, 26, () => { Media.Send(Media.Toggle); }, out fPlay));
         keys.Children.Add(Key(0xE893, 17, () => { Media.Send(Media.Next); }, out _));
-        Grid.SetRow(keys, 2); musicBlock.Children.Add(keys); fPlay = playHolder;
+        Grid.SetRow(keys, 2); musicBlock.Children.Add(keys);
         full.Children.Add(musicBlock);
 
         // The date, the weather, and the machine. Three cards, because that is
         // how Apple decided it should look and there is no better idea to have
         // here.
-        var info3 = new Grid { Height = CardH, Margin = new Thickness(12, 12, 12, 0) };
-        for (int i = 0; i < 3; i++) info3.ColumnDefinitions.Add(new ColumnDefinition());
+        var cards = new Grid { Height = CardH, Margin = new Thickness(12, 12, 12, 0) };
+        for (int i = 0; i < 3; i++) cards.ColumnDefinitions.Add(new ColumnDefinition());
 
         var calCard = new StackPanel();
         dWeek = T(10.5, Rgb(255, 69, 58), true);
@@ -342,7 +341,7 @@ public class Island : Window
         dDay.Margin = new Thickness(-1, -7, 0, -5);
         dMonth = T(11.5, Grey, false);
         calCard.Children.Add(dWeek); calCard.Children.Add(dDay); calCard.Children.Add(dMonth);
-        info3.Children.Add(Card(calCard, 0));
+        cards.Children.Add(Card(calCard, 0));
 
         var wxCard = new StackPanel();
         var wRow = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(-2, -3, 0, 0) };
@@ -355,15 +354,15 @@ public class Island : Window
         wText = T(11.5, Brushes.White, true); wText.Margin = new Thickness(0, 3, 0, 0);
         wRange = T(11, Grey, false); wRange.Margin = new Thickness(0, 2, 0, 0);
         wxCard.Children.Add(wText); wxCard.Children.Add(wRange);
-        info3.Children.Add(Card(wxCard, 1));
+        cards.Children.Add(Card(wxCard, 1));
 
         var sys = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
         sys.Children.Add(Stat("CPU", cpuFill, out cpuVal));
         sys.Children.Add(Stat("RAM", ramFill, out ramVal));
         batRow = Stat("BAT", batFill, out batVal);
         sys.Children.Add(batRow);
-        info3.Children.Add(Card(sys, 2));
-        full.Children.Add(info3);
+        cards.Children.Add(Card(sys, 2));
+        full.Children.Add(cards);
 
         // Focus lives here now, with its own stop button.
         timerRow.Height = 50;
@@ -480,9 +479,7 @@ public class Island : Window
         anim.Tick += (_, _) => Step();
         barTimer.Interval = TimeSpan.FromMilliseconds(85);
         barTimer.Tick += (_, _) => Bars();
-        // The poll interval reads WinW, so Refresh runs every 500 ms, and changing the window
-        // width changes the poll rate too.
-        poll.Interval = TimeSpan.FromMilliseconds(WinW); poll.Tick += (_, _) => Refresh(); poll.Start();
+        poll.Interval = TimeSpan.FromMilliseconds(500); poll.Tick += (_, _) => Refresh(); poll.Start();
 
         Widgets.ReadSystem();
         Media.Start(); Media.Wanted = true;
@@ -704,8 +701,8 @@ public class Island : Window
             r = 34; t = 1;
         }
         else if (state == 3) { w = NoteW; h = NoteH; r = 28; t = 0; n = 1; }
-        else if (state == 1) { w = 330; h = 32; r = Pad; t = 0; }   // a song title can be long and this costs nothing
-        else { w = compactWidth; h = 32; r = Pad; t = 0; }
+        else if (state == 1) { w = 330; h = 32; r = 16; t = 0; }   // a song title can be long and this costs nothing
+        else { w = compactWidth; h = 32; r = 16; t = 0; }
 
         // Radius is not compared. Two states that differ only in corner radius would not animate
         // between each other.
@@ -1040,8 +1037,7 @@ public class Island : Window
         if (m.Has && m.Playing) lastPlaying = DateTime.UtcNow;
 
         // Music still counts for a minute after it last played.
-        bool active = m.Has && (m.Playing || DateTime.UtcNow - lastPlaying < TimeSpan.FromSeconds(60));
-        bool music = active;
+        bool music = m.Has && (m.Playing || DateTime.UtcNow - lastPlaying < TimeSpan.FromSeconds(60));
 
         // Version starts at values a source is not expected to report first, so the first poll
         // draws cover, titles and weather. Afterwards they are redrawn only when the source's
@@ -1129,24 +1125,24 @@ public class Island : Window
             else Go(0);
         }
 
-        double wideWidth = compactWidth;
-        // While music shows, the compact width is fixed at the value of MusicH, 150, instead of
-        // being measured. A collapsed row (panel or note showing) measures 0, so it keeps its width.
-        if (music) wideWidth = MusicH;              // the music row is always that size
+        double newWidth = compactWidth;
+        // While music shows, the compact width is fixed at 150 instead of being measured. A
+        // collapsed row (panel or note showing) measures 0, so it keeps its width.
+        if (music) newWidth = 150;                  // the music row is always that size
         else if (compact.Visibility == Visibility.Visible)
         {
             // Measuring with unlimited width gives the row's natural width. Adding 4 and flooring
             // at 96 keeps a short time or temperature from making a pill narrower than 96.
             compact.Measure(new Size(double.PositiveInfinity, compact.Height));
-            wideWidth = Math.Max(96, compact.DesiredSize.Width + 4);
+            newWidth = Math.Max(96, compact.DesiredSize.Width + 4);
         }
 
         // The compact pill treats music as present only within a minute of playback. The expanded
         // panel shows the music block whenever any media session exists at all.
         bool showMusic = m.Has;
-        if (wideWidth != compactWidth || showMusic != showFullMusic)
+        if (newWidth != compactWidth || showMusic != showFullMusic)
         {
-            compactWidth = wideWidth; showFullMusic = showMusic;
+            compactWidth = newWidth; showFullMusic = showMusic;
             musicBlock.Visibility = showMusic ? Visibility.Visible : Visibility.Collapsed;
             // Go re-targets the current state at its new size and does nothing when the targets
             // have not changed.
