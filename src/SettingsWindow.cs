@@ -320,12 +320,12 @@ namespace MultiDock
 
             // ---- Your setup ----
             Card("Your setup");
-            var trio = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
+            var buttons = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
             var exp = Ui.Btn("Export…", () => Export());
             exp.Margin = new Thickness(0, 0, 8, 0);
-            trio.Children.Add(exp);
-            trio.Children.Add(Ui.Btn("Import…", () => Import()));
-            Row("Back up or move your docks", "Saves every dock, its apps and its look into one file.", trio);
+            buttons.Children.Add(exp);
+            buttons.Children.Add(Ui.Btn("Import…", () => Import()));
+            Row("Back up or move your docks", "Saves every dock, its apps and its look into one file.", buttons);
 
             // ---- Tips ----
             Card("Tips");

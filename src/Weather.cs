@@ -346,8 +346,8 @@ namespace MultiDock
             {
                 // Angles run clockwise from straight up, since WPF's y axis points down. Rays span
                 // radius 0.34s to 0.45s around a 0.23s disc.
-                double a = i * Math.PI / 4, ca = Math.Sin(a), sa = -Math.Cos(a);
-                dc.DrawLine(rays, new System.Windows.Point(cx + ca * s * 0.34, cy + sa * s * 0.34), new System.Windows.Point(cx + ca * s * 0.45, cy + sa * s * 0.45));
+                double a = i * Math.PI / 4, dx = Math.Sin(a), dy = -Math.Cos(a);
+                dc.DrawLine(rays, new System.Windows.Point(cx + dx * s * 0.34, cy + dy * s * 0.34), new System.Windows.Point(cx + dx * s * 0.45, cy + dy * s * 0.45));
             }
             dc.DrawEllipse(fill, null, new System.Windows.Point(cx, cy), s * 0.23, s * 0.23);
         }
@@ -370,7 +370,7 @@ namespace MultiDock
             cloud.Children.Add(new EllipseGeometry(new System.Windows.Point(cx - s * 0.14, cy - s * 0.04), s * 0.17, s * 0.17));
             cloud.Children.Add(new EllipseGeometry(new System.Windows.Point(cx + s * 0.10, cy - s * 0.08), s * 0.23, s * 0.23));
             Brush fill = dark
-                ? (Brush)new LinearGradientBrush(Color.FromRgb(194, 202, 214), Color.FromRgb(142, 153, 170), 90)
+                ? new LinearGradientBrush(Color.FromRgb(194, 202, 214), Color.FromRgb(142, 153, 170), 90)
                 : new LinearGradientBrush(Color.FromRgb(255, 255, 255), Color.FromRgb(214, 226, 240), 90);
             dc.DrawGeometry(fill, null, cloud);
         }

@@ -196,14 +196,14 @@ namespace MultiDock
             // The next hours across, hour over condition over temperature.
             var hours = new Grid();
             // Shows up to six columns, or fewer when fewer hours have arrived.
-            int shown = Math.Min(6, w.Hours.Count);
-            for (int i = 0; i < shown; i++)
+            int hourCount = Math.Min(6, w.Hours.Count);
+            for (int i = 0; i < hourCount; i++)
             {
                 hours.ColumnDefinitions.Add(new ColumnDefinition());
                 WeatherHour h = w.Hours[i];
                 var col = new StackPanel();
                 // "HH" gives a 24-hour, two-digit hour.
-                var when = T(i == 0 ? "Now" : h.Time.ToString("HH"), 11.5, (byte)(i == 0 ? 208 : 208), i == 0);
+                var when = T(i == 0 ? "Now" : h.Time.ToString("HH"), 11.5, 208, i == 0);
                 when.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
                 col.Children.Add(when);
                 Image ico = Weather.Icon(h.Code, h.Day, 30);
@@ -221,13 +221,13 @@ namespace MultiDock
             // Over the next five days — lows and highs against one shared range
             // so the summary bars read true next to one another.
             double floor = double.MaxValue, ceil = double.MinValue;
-            int window = Math.Min(5, w.Days.Count);
-            for (int i = 0; i < window; i++) { floor = Math.Min(floor, w.Days[i].Lo); ceil = Math.Max(ceil, w.Days[i].Hi); }
+            int dayCount = Math.Min(5, w.Days.Count);
+            for (int i = 0; i < dayCount; i++) { floor = Math.Min(floor, w.Days[i].Lo); ceil = Math.Max(ceil, w.Days[i].Hi); }
             // Span is at least 1, so there is no division by zero when every low and high are
             // equal. If there are no days, neither loop runs and the extremes are never used.
             double span = Math.Max(1, ceil - floor);
 
-            for (int i = 0; i < window; i++)
+            for (int i = 0; i < dayCount; i++)
             {
                 WeatherDay d = w.Days[i];
                 var row = new Grid();
@@ -264,12 +264,12 @@ namespace MultiDock
                 // For example, with a week from 10° to 20° (span 10), a day from 12° to 16° starts
                 // at 0.2 × 96 = 19.2 and is 0.4 × 96 = 38.4 wide. A day with no spread still gets
                 // 6 so it stays visible.
-                double left = (d.Lo - floor) / span * 96, width2 = Math.Max(6, (d.Hi - d.Lo) / span * 96);
+                double left = (d.Lo - floor) / span * 96, rangeWidth = Math.Max(6, (d.Hi - d.Lo) / span * 96);
                 var range = new Border();
                 range.CornerRadius = new CornerRadius(2.5);
                 range.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
                 range.Margin = new Thickness(left, 0, 0, 0);
-                range.Width = width2;
+                range.Width = rangeWidth;
                 range.Background = new LinearGradientBrush(Color.FromRgb(127, 224, 255), Color.FromRgb(255, 200, 61), 0);
                 bar.Children.Add(range);
                 Grid.SetColumn(bar, 3);
