@@ -243,8 +243,7 @@ namespace MultiDock
                 Foreground = accent ? System.Windows.Media.Brushes.White : new SolidColorBrush(Color.FromRgb(230, 230, 236)),
                 Cursor = System.Windows.Input.Cursors.Hand, Margin = new Thickness(5, 0, 5, 0), Padding = new Thickness(18, 9, 18, 10),
                 BorderThickness = new Thickness(accent ? 0 : 1), BorderBrush = new SolidColorBrush(Color.FromArgb(64, 255, 255, 255)) };
-            System.Windows.Media.Brush fill = accent ? new SolidColorBrush(Color.FromRgb(10, 132, 255)) : new SolidColorBrush(Color.FromArgb(30, 255, 255, 255));
-            b.Background = fill;
+            b.Background = accent ? new SolidColorBrush(Color.FromRgb(10, 132, 255)) : new SolidColorBrush(Color.FromArgb(30, 255, 255, 255));
             b.Template = RoundTemplate();
             b.Click += (s, e) => click();
             return b;
@@ -271,11 +270,11 @@ namespace MultiDock
 
         void Place()
         {
-            var wa = System.Windows.Forms.Screen.PrimaryScreen.Bounds; double dpi = Program.Dpi;
+            var bounds = System.Windows.Forms.Screen.PrimaryScreen.Bounds; double dpi = Program.Dpi;
             // Pixel bounds are divided by the DPI factor to get WPF units. The window is centred
             // horizontally and placed at 42% of the spare height. At 1920×1080, scale 1, with a
             // 332×200 window, that gives Left 794 and Top 369.6.
-            Left = wa.Left / dpi + (wa.Width / dpi - ActualWidth) / 2; Top = wa.Top / dpi + (wa.Height / dpi - ActualHeight) * 0.42;
+            Left = bounds.Left / dpi + (bounds.Width / dpi - ActualWidth) / 2; Top = bounds.Top / dpi + (bounds.Height / dpi - ActualHeight) * 0.42;
         }
 
         void Animate()

@@ -142,8 +142,8 @@ namespace MultiDock
             int cols = (int)Math.Ceiling(Math.Sqrt(n));
             int rows = (int)Math.Ceiling((double)n / cols);
             // Grid layout; a short last row is centred.
-            double W = Wdip - 2 * MX, Hh = Hdip - 2 * MY;
-            double cellW = W / cols, cellH = Hh / rows;
+            double areaW = Wdip - 2 * MX, areaH = Hdip - 2 * MY;
+            double cellW = areaW / cols, cellH = areaH / rows;
 
             for (int i = 0; i < n; i++) {
                 int col = i % cols, row = i / cols;
@@ -235,9 +235,8 @@ namespace MultiDock
                 {
                     // The topmost overlay is closed first, so nothing covers the chosen window
                     // when it comes forward.
-                    IntPtr t = hw;
                     Shut();
-                    Shell.Activate(t);
+                    Shell.Activate(hw);
                 };
                 canvas.Children.Add(outer);
 

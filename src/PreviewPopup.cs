@@ -198,11 +198,11 @@ namespace MultiDock
             else if (edge == "Left") { left = a.X; top = a.Y - Height / 2; }
             else { left = a.X - Width; top = a.Y - Height / 2; }
             // Clamp along both axes so the popup stays inside the monitor.
-            var mb = dock.MonitorBounds; double d = Program.Dpi;
+            var mb = dock.MonitorBounds; double dpi = Program.Dpi;
             // When the popup is wider than the monitor, the Max term wins and the left edge is
             // pinned at the monitor's left side plus 6.
-            Left = Math.Max(mb.Left / d + 6, Math.Min(mb.Right / d - Width - 6, left));
-            Top = Math.Max(mb.Top / d + 6, Math.Min(mb.Bottom / d - Height - 6, top));
+            Left = Math.Max(mb.Left / dpi + 6, Math.Min(mb.Right / dpi - Width - 6, left));
+            Top = Math.Max(mb.Top / dpi + 6, Math.Min(mb.Bottom / dpi - Height - 6, top));
         }
 
         void UpdateThumbs()

@@ -58,8 +58,7 @@ public static class Store {
     /// </summary>
     public static AppConfig Read(string file) {
         using (FileStream fs = File.OpenRead(file)) {
-            DataContractJsonSerializer ser = new DataContractJsonSerializer(typeof(AppConfig));
-            return ser.ReadObject(fs) as AppConfig;
+            return new DataContractJsonSerializer(typeof(AppConfig)).ReadObject(fs) as AppConfig;
         }
     }
 
@@ -98,16 +97,16 @@ public static class Store {
                 int from = d.Items.Count;
                 for (int i = d.Items.Count - 1; i >= 0; i--)
                     if (d.Items[i].Separator) { from = i; break; }
-                System.Collections.Generic.List<ItemConfig> moved = new System.Collections.Generic.List<ItemConfig>();
+                System.Collections.Generic.List<ItemConfig> inserted = new System.Collections.Generic.List<ItemConfig>();
                 ItemConfig div = new ItemConfig(); div.Separator = true; div.Name = ""; div.Kind = ""; div.Path = "";
-                moved.Add(div);
+                inserted.Add(div);
                 string[] kinds = { "w-clock", "w-calendar", "w-music" };
                 string[] names = { "Clock", "Calendar", "Music" };
                 for (int k = 0; k < kinds.Length; k++) {
                     ItemConfig w = new ItemConfig(); w.Kind = kinds[k]; w.Name = names[k]; w.Path = "";
-                    moved.Add(w);
+                    inserted.Add(w);
                 }
-                d.Items.InsertRange(from, moved);
+                d.Items.InsertRange(from, inserted);
                 break;
             }
         }

@@ -36,7 +36,7 @@ namespace MultiDock
                 APPBARDATA abd = new APPBARDATA();
                 abd.cbSize = Marshal.SizeOf(typeof(APPBARDATA));
                 // 4 is ABM_GETSTATE; bit 0 of the result is the auto-hide flag.
-                return ((uint)(UIntPtr)Native.SHAppBarMessage(4, ref abd) & 1u) != 0;
+                return ((uint)Native.SHAppBarMessage(4, ref abd) & 1u) != 0;
             }
             set
             {
